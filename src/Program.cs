@@ -300,7 +300,7 @@ namespace CRExport64
                 case FieldValueType.NumberField:
                 case FieldValueType.CurrencyField:
                     decimal decimalValue;
-                    if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out decimalValue) ||
+                    if (decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out decimalValue) ||
                         decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out decimalValue))
                     {
                         return decimalValue;
@@ -345,8 +345,8 @@ namespace CRExport64
             var exactFormats = new[] { "yyyy-MM-dd", "yyyy-MM-ddTHH:mm:ss", "yyyy-MM-dd HH:mm:ss" };
 
             if (DateTime.TryParseExact(text, exactFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out value) ||
-                DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out value) ||
-                DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.None, out value))
+                DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.None, out value) ||
+                DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out value))
             {
                 return value;
             }

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace CRExport64.Tests
 {
-    // Runs the built CRExport64.exe under mono, as a user does, in a folder of its own.
+    // Runs the built CRExport64.exe under mono, as a Dutch user does, in a folder of its own.
     public sealed class ExportTests : IDisposable
     {
         private const string Report =
@@ -32,6 +32,7 @@ namespace CRExport64.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
+            start.Environment["LC_ALL"] = "nl_NL.UTF-8";
             start.ArgumentList.Add(Exe);
             foreach (string argument in args)
             {
@@ -98,10 +99,10 @@ namespace CRExport64.Tests
             var result = Run(
                 "parameter Klant StringField\nparameter Open BooleanField\nparameter Dicht BooleanField\n" +
                 "parameter Bedrag CurrencyField\nparameter Getal Int8uField\nparameter Datum DateField\n" +
-                "parameter Moment DateTimeField\nparameter Tijd TimeField\nsubreport Regels\nparameter klant StringField\n",
+                "parameter Moment DateTimeField\nparameter Tijd TimeField\nparameter Prijs NumberField\nparameter Dag DateField\nsubreport Regels\nparameter klant StringField\n",
                 "-F", "r.rpt", "-O", "uit.pdf", "-a", "KLANT:Jansen: Zn", "-A", "Open\\:ja", "-a", "Dicht:0",
                 "-a", "Bedrag:12.50", "-a", "Getal:255", "-a", "Datum:2026-03-04 10:00:00",
-                "-a", "Moment:2026-03-04T10:11:12", "-a", "Tijd:13:14:15");
+                "-a", "Moment:2026-03-04T10:11:12", "-a", "Tijd:13:14:15", "-a", "Prijs:1,5", "-a", "Dag:04-03-2026");
 
             Assert.Equal(0, result.Code);
             string[] written = Written("uit.pdf");
@@ -113,6 +114,8 @@ namespace CRExport64.Tests
             Assert.Contains("parameter Getal=255 (System.Byte)", written);
             Assert.Contains("parameter Datum=03/04/2026 00:00:00 (System.DateTime)", written);
             Assert.Contains("parameter Moment=03/04/2026 10:11:12 (System.DateTime)", written);
+            Assert.Contains("parameter Prijs=1.5 (System.Decimal)", written);
+            Assert.Contains("parameter Dag=03/04/2026 00:00:00 (System.DateTime)", written);
             Assert.Contains(written, line => line.StartsWith("parameter Tijd=") && line.EndsWith(" 13:14:15 (System.DateTime)"));
         }
 
