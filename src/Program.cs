@@ -30,7 +30,7 @@ namespace CRExport64
         private const int ReportLoadError = 10;
         private const int DatabaseLoginError = 11;
         private const int ParameterError = 12;
-        private const int PdfExportError = 13;
+        private const int ExportError = 13;
         private const int UnexpectedError = 20;
 
         [STAThread]
@@ -194,7 +194,7 @@ namespace CRExport64
                 catch (Exception ex)
                 {
                     TryDelete(outputTemporary);
-                    return Fail(PdfExportError, "PDF-export mislukt: " + FormatException(ex));
+                    return Fail(ExportError, "PDF-export mislukt: " + FormatException(ex));
                 }
             }
         }
