@@ -55,7 +55,7 @@ namespace CRExport64
             }
             catch (Exception ex)
             {
-                return Fail(UnexpectedError, FormatException(ex));
+                return Fail(UnexpectedError, FormatExceptionMessages(ex));
             }
         }
 
@@ -164,11 +164,11 @@ namespace CRExport64
                 }
                 catch (Exception ex)
                 {
-                    return Fail(ReportLoadError, "Rapport openen mislukt: " + FormatException(ex));
+                    return Fail(ReportLoadError, "Rapport openen mislukt: " + FormatExceptionMessages(ex));
                 }
 
                 try { ApplyDatabaseLogin(report, options); }
-                catch (Exception ex) { return Fail(DatabaseLoginError, "Database-aanmelding mislukt: " + FormatException(ex)); }
+                catch (Exception ex) { return Fail(DatabaseLoginError, "Database-aanmelding mislukt: " + FormatExceptionMessages(ex)); }
 
                 try
                 {
@@ -179,7 +179,7 @@ namespace CRExport64
                 }
                 catch (Exception ex)
                 {
-                    return Fail(ParameterError, "Parameterfout: " + FormatException(ex));
+                    return Fail(ParameterError, "Parameterfout: " + FormatExceptionMessages(ex));
                 }
 
                 try
@@ -194,7 +194,7 @@ namespace CRExport64
                 catch (Exception ex)
                 {
                     TryDelete(outputTemporary);
-                    return Fail(ExportError, "PDF-export mislukt: " + FormatException(ex));
+                    return Fail(ExportError, "PDF-export mislukt: " + FormatExceptionMessages(ex));
                 }
             }
         }
@@ -438,7 +438,7 @@ namespace CRExport64
             return string.Equals(left, right, StringComparison.OrdinalIgnoreCase);
         }
 
-        private static string FormatException(Exception ex)
+        private static string FormatExceptionMessages(Exception ex)
         {
             var messages = new List<string>();
             while (ex != null)
